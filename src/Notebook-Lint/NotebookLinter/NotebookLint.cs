@@ -21,7 +21,7 @@ namespace NotebookLinter
         public int tempPythonCounter = 0;
         public int tempCloudSqlCounter = 0;
         public string FileStatus = "";
-        string path = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\";// Path of Dependent files needed to lint the file.
+        string path = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "/";// Path of Dependent files needed to lint the file.
         #endregion
 
         #region [Linting pipeline]
@@ -30,9 +30,9 @@ namespace NotebookLinter
         private void RunScalaTool(string filePath, string outputFolderPath, string fileName)
         {
             FileStatus = "Analyzing Scala code";
-            string ScalaStylejar = $"{path}ScalaStyle\\scalastyle_2.12-1.0.0-batch.jar";
-            string javaExePath = $"{path}java\\bin\\java.exe";
-            string ConfigPath = $"{path}ScalaStyle\\scalastyle_config.xml";
+            string ScalaStylejar = $"{path}ScalaStyle/scalastyle_2.12-1.0.0-batch.jar";
+            string javaExePath = $"{path}java/bin/java.exe";
+            string ConfigPath = $"{path}ScalaStyle/scalastyle_config.xml";
             string xmlResultFilePath = outputFolderPath + fileName + "_scalaLog.xml";
 
             var procStartInfo = new ProcessStartInfo
@@ -61,9 +61,9 @@ namespace NotebookLinter
         private void RunPythonTool(string filePath, string outputFolderPath, string fileName)
         {
             FileStatus = "Analyzing Python code";
-            string configPath = $"{path}PyLint\\RCFileUpdated.txt";
+            string configPath = $"{path}PyLint/RCFileUpdated.txt";
             string logPath = outputFolderPath + fileName + "_pythonLog.txt";
-            string pyPath = path + "Python\\python";
+            string pyPath = path + "Python/python";
             string result = "";
             var procStartInfo = new ProcessStartInfo
             {
@@ -111,9 +111,9 @@ namespace NotebookLinter
         private void RunSparkSQLTool(string FilePath, string outputFolderPath, string fileName)
         {
             FileStatus = "Analyzing SQL code";
-            string jsonPath = path + "CloudSQLCodeCheck\\CloudCodeCheck.config";
+            string jsonPath = path + "CloudSQLCodeCheck/CloudCodeCheck.config";
             string logPath = outputFolderPath + fileName + "_CloudSQLLog.txt";
-            string EXEFilePath = path + "CloudSQLCodeCheck\\CloudCodeCheck.exe";
+            string EXEFilePath = path + "CloudSQLCodeCheck/CloudCodeCheck.exe";
 
 
             string result = "";
@@ -266,7 +266,7 @@ namespace NotebookLinter
                 string tempFileName = flInfo.Name;
                 fileName = Path.GetFileNameWithoutExtension(tempFileName);
                 string tempExt = ext;
-                string logfolder = outputFolderPath + "\\" + fileName + "\\";
+                string logfolder = outputFolderPath + "/" + fileName + "/";
                 System.IO.Directory.CreateDirectory(logfolder);
                 fileName = fileName.Replace(" ", "_").ToLower();
                 sqlFile = logfolder + fileName + "_sql.txt";
