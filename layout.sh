@@ -5,3 +5,4 @@ cd "$(dirname "$0")"
 out=src/Notebook-Lint/NotebookLinter/bin/Debug/net48
 mkdir -p $out/Python
 ln -sfn /usr/bin/python3 $out/Python/python
+dotnet build stubs/CloudSQLCodeCheck -o $out/CloudSQLCodeCheck

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -61,6 +62,14 @@ namespace NotebookLinter.Tests
             return end < 0 ? rest : rest.Substring(0, end);
         }
 
+        // The Scala, Python and Spark SQL warning counts that the console gives for a notebook.
+        string Counts(string output, string name)
+        {
+            Match m = Regex.Match(output, $"Process completed for {name}\\s+Scala Warnings found:(\\d+)\\s+"
+                + "Python Warnings found:(\\d+)\\s+Spark SQL Warnings found:(\\d+)");
+            return $"{m.Groups[1]} {m.Groups[2]} {m.Groups[3]}";
+        }
+
         JArray PythonMessages(string name)
         {
             return JArray.Parse(Section(name, "python"));
@@ -92,7 +101,7 @@ namespace NotebookLinter.Tests
 
             JArray messages = PythonMessages("job");
             Assert.Equal("unused-import 3", string.Join(",", messages.Select(m => $"{m["symbol"]} {m["line"]}")));
-            Assert.Contains($"Python Warnings found:{messages.Count}", output);
+            Assert.Equal($"0 {messages.Count} 0", Counts(output, "job"));
         }
 
         [Fact]
@@ -114,6 +123,21 @@ namespace NotebookLinter.Tests
             Run("", In, Out);
 
             Assert.Equal("7,11", string.Join(",", PythonMessages("cells").Select(m => m["line"])));
+        }
+
+        [Fact]
+        public void SqlLogGivesNotebookLines()
+        {
+            Write("query.sql", "-- Databricks notebook source", "SELECT * FROM sales", "SELECT id FROM sales", "SELECT id FROM sales ORDER BY 1");
+            Write("job.py", "# Databricks notebook source", "# MAGIC %sql", "# MAGIC select * from t");
+
+            var (_, output) = Run("", In, Out);
+
+            Assert.Equal("2,4", string.Join(",", Regex.Matches(Section("query", "sql"), @"Line (\d+): Warning:")
+                .Cast<Match>().Select(m => m.Groups[1])));
+            Assert.Equal("0 0 2", Counts(output, "query"));
+            Assert.Contains("Line 3: Warning:", Section("job", "sql"));
+            Assert.Equal("0 0 1", Counts(output, "job"));
         }
 
         [Fact]
