@@ -70,6 +70,12 @@ namespace NotebookLinter.Tests
             return $"{m.Groups[1]} {m.Groups[2]} {m.Groups[3]}";
         }
 
+        // The line numbers, joined by commas, that a section of the log gives in group 1 of the pattern.
+        string LinesOf(string section, string pattern)
+        {
+            return string.Join(",", Regex.Matches(section, pattern).Cast<Match>().Select(m => m.Groups[1]));
+        }
+
         JArray PythonMessages(string name)
         {
             return JArray.Parse(Section(name, "python"));
@@ -133,11 +139,24 @@ namespace NotebookLinter.Tests
 
             var (_, output) = Run("", In, Out);
 
-            Assert.Equal("2,4", string.Join(",", Regex.Matches(Section("query", "sql"), @"Line (\d+): Warning:")
-                .Cast<Match>().Select(m => m.Groups[1])));
+            Assert.Equal("2,4", LinesOf(Section("query", "sql"), @"Line (\d+): Warning:"));
             Assert.Equal("0 0 2", Counts(output, "query"));
-            Assert.Contains("Line 3: Warning:", Section("job", "sql"));
+            Assert.Equal("3", LinesOf(Section("job", "sql"), @"Line (\d+): Warning:"));
             Assert.Equal("0 0 1", Counts(output, "job"));
+        }
+
+        [Fact]
+        public void ScalaLogGivesNotebookLines()
+        {
+            Write("app.scala", "// Databricks notebook source", "var x = 1", "val y = 2", "println(x + y)");
+            Write("job.py", "# Databricks notebook source", "# MAGIC %scala", "# MAGIC var z = 0");
+
+            var (_, output) = Run("", In, Out);
+
+            Assert.Equal("2,4", LinesOf(Section("app", "scala"), "<error line=\"(\\d+)\""));
+            Assert.Equal("2 0 0", Counts(output, "app"));
+            Assert.Equal("3", LinesOf(Section("job", "scala"), "<error line=\"(\\d+)\""));
+            Assert.Equal("1 0 0", Counts(output, "job"));
         }
 
         [Fact]
