@@ -125,10 +125,12 @@ namespace NotebookLinter.Tests
                 "# MAGIC SELECT 1",
                 "# COMMAND ----------",
                 "import re");
+            Write("magic.sql", "-- Databricks notebook source", "-- MAGIC %python", "-- MAGIC import os", "-- MAGIC", "-- MAGIC import sys");
 
             Run("", In, Out);
 
             Assert.Equal("7,11", string.Join(",", PythonMessages("cells").Select(m => m["line"])));
+            Assert.Equal("3,5", string.Join(",", PythonMessages("magic").Select(m => m["line"])));
         }
 
         [Fact]

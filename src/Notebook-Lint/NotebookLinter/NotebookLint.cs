@@ -313,9 +313,9 @@ namespace NotebookLinter
                             }
                             else
                             {
-                                line = tempExt != ext ? line.Substring(line.IndexOf("MAGIC ") + "MAGIC".Length + 1) : line;
+                                line = tempExt != ext ? line.Substring(Math.Min(line.IndexOf("MAGIC") + "MAGIC".Length + 1, line.Length)) : line;
 
-                                python = (tempExt == "py" ? "    " + line : "");
+                                python = (tempExt == "py" && line != "" ? "    " + line : "");
                                 spark = (tempExt == "sql" ? line : "");
                                 scala = (tempExt == "scala" ? line : "");
                             }
