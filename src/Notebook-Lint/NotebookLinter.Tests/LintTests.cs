@@ -179,7 +179,7 @@ namespace NotebookLinter.Tests
             Assert.Equal((1, "No supported file found (.sql, .py, .scala)\n"), Run("", In, Out));
 
             var (code, output) = Run("", Path.Combine(dir, "missing"), Out);
-            Assert.Equal(0, code);
+            Assert.Equal(2, code);
             Assert.Contains("missing", output);
         }
     }

@@ -52,7 +52,7 @@ namespace NotebookLinter
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
-                result = 0;
+                result = 2;
             }
             return result;
         }
