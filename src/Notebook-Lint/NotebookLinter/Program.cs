@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.IO;
 using System.Threading;
-using NotebookLinter;
 
 namespace NotebookLinter
 {
