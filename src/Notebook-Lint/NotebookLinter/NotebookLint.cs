@@ -218,10 +218,10 @@ namespace NotebookLinter
                     {
                         using (Newtonsoft.Json.JsonTextReader reader = new Newtonsoft.Json.JsonTextReader(sr))
                         {
-                            var s = sr.ReadToEnd();
-                            JArray obj2 = Newtonsoft.Json.JsonConvert.DeserializeObject<JArray>(s);
-                            if(obj2!=null)
-                            tempPythonCounter+=obj2.Count;
+                            var json = sr.ReadToEnd();
+                            JArray messages = Newtonsoft.Json.JsonConvert.DeserializeObject<JArray>(json);
+                            if(messages!=null)
+                            tempPythonCounter+=messages.Count;
                         }
                     }
                 }
@@ -254,14 +254,14 @@ namespace NotebookLinter
 
                 string fileName, sqlFile, pyFile, scalaFile = "";
                 string acceptedMagic = "%run /Tools/ApplicationInsightsSetup";
-                int is_Decmented = 0;
+                int isSourceStarted = 0;
                 string ext = flInfo.Extension.Replace(".", "");
-                StringBuilder s = new StringBuilder();
-                StringBuilder p = new StringBuilder();
-                StringBuilder c = new StringBuilder();
-                s.Clear();
-                p.Clear();
-                c.Clear();
+                StringBuilder sqlCode = new StringBuilder();
+                StringBuilder pythonCode = new StringBuilder();
+                StringBuilder scalaCode = new StringBuilder();
+                sqlCode.Clear();
+                pythonCode.Clear();
+                scalaCode.Clear();
 
                 string tempFileName = flInfo.Name;
                 fileName = Path.GetFileNameWithoutExtension(tempFileName);
@@ -281,11 +281,11 @@ namespace NotebookLinter
                     while ((line = sf.ReadLine()) != null)
                     {
                         string spark = "", python = "", scala = "";
-                        if ((line.Contains(acceptedMagic) || line.Contains("COMMAND") || line.Contains("Databricks notebook source")) && is_Decmented == 0)
+                        if ((line.Contains(acceptedMagic) || line.Contains("COMMAND") || line.Contains("Databricks notebook source")) && isSourceStarted == 0)
                         {
-                            is_Decmented = 1;
+                            isSourceStarted = 1;
                         }
-                        else if (is_Decmented == 1 && line.Trim() != "")
+                        else if (isSourceStarted == 1 && line.Trim() != "")
                         {
                             if (line.Contains("COMMAND"))
                             {
@@ -321,9 +321,9 @@ namespace NotebookLinter
                             }
                         }
 
-                        p.AppendLine(python);
-                        s.AppendLine(spark);
-                        c.AppendLine(scala);
+                        pythonCode.AppendLine(python);
+                        sqlCode.AppendLine(spark);
+                        scalaCode.AppendLine(scala);
 
                     }
                 }
@@ -332,33 +332,33 @@ namespace NotebookLinter
 
                 using (System.IO.StreamWriter sqlWriter = new System.IO.StreamWriter(sqlFile))
                 {
-                    if (s.ToString().Trim().Length > 0)
+                    if (sqlCode.ToString().Trim().Length > 0)
                     {
-                        sqlWriter.Write(s.AppendLine("").ToString());
+                        sqlWriter.Write(sqlCode.AppendLine("").ToString());
                     }
                 }
 
                 using (System.IO.StreamWriter pyWriter = new System.IO.StreamWriter(pyFile))
                 {
-                    var s1 = p.AppendLine("").ToString();
-                    if (s1.Trim().Length != 0)
+                    var pythonText = pythonCode.AppendLine("").ToString();
+                    if (pythonText.Trim().Length != 0)
                     {
-                        s1 = "def main():" + "\n"
+                        pythonText = "def main():" + "\n"
                         + "    \"\"\"" + "\n"
                         + "    Main test function" + "\n"
                         + "    \"\"\"" + "\n"
-                        + s1
+                        + pythonText
                         + "if __name__ == \"__main__\":" + "\n"
                         + "    main()" + "\n";
                     }
-                    pyWriter.Write(s1);
+                    pyWriter.Write(pythonText);
                 }
 
-                using (System.IO.StreamWriter sc = new System.IO.StreamWriter(scalaFile))
+                using (System.IO.StreamWriter scalaWriter = new System.IO.StreamWriter(scalaFile))
                 {
-                    if (c.ToString().Trim().Length > 0)
+                    if (scalaCode.ToString().Trim().Length > 0)
                     {
-                        sc.Write(c.AppendLine("").ToString());
+                        scalaWriter.Write(scalaCode.AppendLine("").ToString());
                     }
                 }
                 #endregion
