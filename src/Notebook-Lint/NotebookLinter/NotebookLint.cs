@@ -95,7 +95,7 @@ namespace NotebookLinter
 
                     using (StreamWriter writer = new StreamWriter(logPath))
                     {
-                        writer.Write(result.ToString());
+                        writer.Write(result);
                     }
                 }
             }
@@ -138,7 +138,7 @@ namespace NotebookLinter
 
                     using (StreamWriter writer = new StreamWriter(logPath))
                     {
-                        writer.Write(result.ToString());
+                        writer.Write(result);
                     }
                 }
             }
@@ -216,13 +216,10 @@ namespace NotebookLinter
                 {
                     using (StreamReader sr = File.OpenText(file))
                     {
-                        using (Newtonsoft.Json.JsonTextReader reader = new Newtonsoft.Json.JsonTextReader(sr))
-                        {
-                            var json = sr.ReadToEnd();
-                            JArray messages = Newtonsoft.Json.JsonConvert.DeserializeObject<JArray>(json);
-                            if(messages!=null)
-                            tempPythonCounter+=messages.Count;
-                        }
+                        var json = sr.ReadToEnd();
+                        JArray messages = Newtonsoft.Json.JsonConvert.DeserializeObject<JArray>(json);
+                        if(messages!=null)
+                        tempPythonCounter+=messages.Count;
                     }
                 }
                 else if (file.ToLower().Contains("cloudsqllog"))
@@ -259,9 +256,6 @@ namespace NotebookLinter
                 StringBuilder sqlCode = new StringBuilder();
                 StringBuilder pythonCode = new StringBuilder();
                 StringBuilder scalaCode = new StringBuilder();
-                sqlCode.Clear();
-                pythonCode.Clear();
-                scalaCode.Clear();
 
                 string tempFileName = flInfo.Name;
                 fileName = Path.GetFileNameWithoutExtension(tempFileName);
@@ -379,7 +373,7 @@ namespace NotebookLinter
                 this.ScalaCounter += tempScalaCounter;
                 this.PythonCounter += tempPythonCounter;
                 this.CloudSqlCounter += tempCloudSqlCounter;
-                Console.WriteLine($"\nScala Warnings found:" + tempScalaCounter.ToString());
+                Console.WriteLine("\nScala Warnings found:" + tempScalaCounter.ToString());
                 Console.WriteLine("Python Warnings found:" + tempPythonCounter.ToString());
                 Console.WriteLine("Spark SQL Warnings found:" + tempCloudSqlCounter.ToString());
 
