@@ -83,7 +83,7 @@ namespace NotebookLinter
                     {
                         result = streamOutput.ReadToEnd();
 
-                        #region[Remove Pylint Statements for 3 tool related changes]
+                        #region [Shift Pylint results back past the main() header]
                         // The python code is wrapped in a main function with a 4 line header, this part shifts the line numbers back and drops results on the header
                         List<PyLintResult> PyLintReportList = Newtonsoft.Json.JsonConvert.DeserializeObject<List<PyLintResult>>(result);
 
@@ -385,6 +385,6 @@ namespace NotebookLinter
                 throw e;
             }
         }
-    }
         #endregion
+    }
 }
