@@ -95,7 +95,7 @@ namespace NotebookLinter
 
                     using (StreamWriter writer = new StreamWriter(logPath))
                     {
-                        writer.Write(result);
+                        writer.Write(result.ToString());
                     }
                 }
             }
@@ -138,7 +138,7 @@ namespace NotebookLinter
 
                     using (StreamWriter writer = new StreamWriter(logPath))
                     {
-                        writer.Write(result);
+                        writer.Write(result.ToString());
                     }
                 }
             }
@@ -373,7 +373,7 @@ namespace NotebookLinter
                 this.ScalaCounter += tempScalaCounter;
                 this.PythonCounter += tempPythonCounter;
                 this.CloudSqlCounter += tempCloudSqlCounter;
-                Console.WriteLine("\nScala Warnings found:" + tempScalaCounter.ToString());
+                Console.WriteLine($"\nScala Warnings found:" + tempScalaCounter.ToString());
                 Console.WriteLine("Python Warnings found:" + tempPythonCounter.ToString());
                 Console.WriteLine("Spark SQL Warnings found:" + tempCloudSqlCounter.ToString());
 
